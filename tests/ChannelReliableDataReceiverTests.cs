@@ -1,0 +1,41 @@
+using System;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace brirelio.DataTransfer.Server.Tests
+{
+    public class ChannelReliableDataReceiverTests
+    {
+        private static readonly DateTime _time = new DateTime(2026, 12, 13, 10, 20, 30, 456);
+
+        [Fact]
+        public void Sends_receipt_and_retries_a_failed_record_until_it_succeeds()
+        {
+            int port = Udp.FreePort();
+            int calls = 0;
+            string handled = null;
+            ChannelReliableDataReceiver receiver = new ChannelReliableDataReceiver("127.0.0.1", port, (id, time, text) =>
+            {
+                if (Interlocked.Increment(ref calls) == 1) return false;
+                handled = $"{id} {time:O} {text}";
+                return true;
+            });
+            receiver.Start();
+            try
+            {
+                using var sender = Udp.Sender();
+                sender.Send(port, Udp.Reliable(9, _time, "湿度 40"));
+
+                Assert.Equal(Udp.Header(9, _time), sender.Receive());
+                Udp.WaitUntil(() => handled is not null);
+                Assert.Equal($"9 {_time:O} 湿度 40", handled);
+                Assert.Equal(2, calls);
+            }
+            finally
+            {
+                receiver.Close();
+            }
+        }
+    }
+}
