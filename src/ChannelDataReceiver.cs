@@ -79,8 +79,7 @@ namespace brirelio.DataTransfer.Server
         public Func<long, DateTime, string, bool> DataProcessor { get; }
 
         /// <summary>
-        /// Blocks the caller until both channels are drained, and taking a record removes it from
-        /// its channel.
+        /// What both channels hold at this moment; the records stay in their channels.
         /// </summary>
         public List<T> UnhandledMessages => getall().Result;
 
@@ -92,23 +91,25 @@ namespace brirelio.DataTransfer.Server
         public bool UseKeepAlive => false;
 
         /// <summary>
-        /// Reads both channels in turn, first new records, then failed ones; it returns only when
-        /// each reader ends or the token is cancelled.
+        /// Takes what each channel holds, first new records, then failed ones, and writes it back
+        /// at once, so it neither waits nor removes anything.
         /// </summary>
-        private async Task<List<T>> getall()
+        private Task<List<T>> getall()
         {
             List<T> all = new List<T>();
-            await foreach (T m in _channel.Reader.ReadAllAsync(_cts.Token))
+            foreach (Channel<T> channel in new[] { _channel, _failedChannel })
             {
-                all.Add(m);
+                List<T> held = new List<T>();
+                while (channel.Reader.TryRead(out T m))
+                {
+                    held.Add(m);
+                }
+
+                held.ForEach(m => channel.Writer.TryWrite(m));
+                all.AddRange(held);
             }
 
-            await foreach (T m in _failedChannel.Reader.ReadAllAsync(_cts.Token))
-            {
-                all.Add(m);
-            }
-
-            return all;
+            return Task.FromResult(all);
         }
         #endregion
 

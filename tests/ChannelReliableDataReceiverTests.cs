@@ -37,5 +37,34 @@ namespace brirelio.DataTransfer.Server.Tests
                 receiver.Close();
             }
         }
+
+        [Fact]
+        public void AllHandled_and_UnhandledMessages_answer_after_close()
+        {
+            int port = Udp.FreePort();
+            int processed = 0;
+            ChannelReliableDataReceiver succeeding = new ChannelReliableDataReceiver("127.0.0.1", port,
+                (id, time, text) => Interlocked.Increment(ref processed) > 0);
+            succeeding.Start();
+            using (var sender = Udp.Sender())
+            {
+                sender.Send(port, Udp.Reliable(1, _time, "a"));
+                sender.Receive();
+            }
+            Udp.WaitUntil(() => processed == 1);
+            succeeding.Close();
+            Assert.True(succeeding.AllHandled);
+
+            port = Udp.FreePort();
+            ChannelReliableDataReceiver failing = new ChannelReliableDataReceiver("127.0.0.1", port, (id, time, text) => false);
+            failing.Start();
+            using (var sender = Udp.Sender())
+            {
+                sender.Send(port, Udp.Reliable(2, _time, "b"));
+                sender.Receive();
+            }
+            failing.Close();
+            Udp.WaitUntil(() => !failing.AllHandled && failing.UnhandledMessages.Any(m => m.Id == 2));
+        }
     }
 }
