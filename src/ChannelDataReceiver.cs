@@ -271,7 +271,7 @@ namespace brirelio.DataTransfer.Server
 
                 return msg;
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10004)
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.Interrupted)
             {
                 /// 退出只是为了中断阻塞状态
                 /// 阻塞状态中断引发 SocketException. 并非错误, 不可以输出?

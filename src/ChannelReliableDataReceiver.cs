@@ -103,7 +103,7 @@ namespace brirelio.DataTransfer.Server
 
                 log("收到 Keep-alive 请求 -");
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10004)
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.Interrupted)
             {
                 /// 退出只是为了中断阻塞状态
             }

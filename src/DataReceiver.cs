@@ -261,7 +261,7 @@ namespace brirelio.DataTransfer.Server
 
                 log("收到 Keep-alive 请求 -");
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10004)
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.Interrupted)
             {
                 /// 退出只是为了中断阻塞状态
                 /// 忽略, 无需打印.
@@ -292,7 +292,7 @@ namespace brirelio.DataTransfer.Server
 
                 return msg;
             }
-            catch (SocketException ex) when (ex.ErrorCode == 10004)
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.Interrupted)
             {
                 /// 退出只是为了中断阻塞状态
                 /// 无需记录Log.
