@@ -88,7 +88,7 @@ namespace brirelio.DataTransfer.Server
         /// </summary>
         public bool AllHandled => !_running && UnhandledMessages.Count == 0;
 
-        public bool UseKeepAlive => false;
+        public virtual bool UseKeepAlive => false;
 
         /// <summary>
         /// Takes what each channel holds, first new records, then failed ones, and writes it back

@@ -49,6 +49,8 @@ namespace brirelio.DataTransfer.Server
             _tcpListener = new TcpListener(localEndPoint);
         }
 
+        public override bool UseKeepAlive => true;
+
         protected override void invoke_After_StartRecieving()
         {
             _ = TaskHelper.Run(() =>

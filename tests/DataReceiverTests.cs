@@ -37,6 +37,7 @@ namespace brirelio.DataTransfer.Server.Tests
 
             foreach (IDataReceiver receiver in receivers)
             {
+                Assert.True(receiver.UseKeepAlive);
                 receiver.Start();
                 try
                 {
