@@ -41,9 +41,9 @@ namespace brirelio.DataTransfer.Server.Tests
                 receiver.Start();
                 try
                 {
-                    using TcpClient client = new TcpClient();
                     Udp.WaitUntil(() =>
                     {
+                        using TcpClient client = new TcpClient();
                         try { client.Connect(IPAddress.Loopback, receiver.LocalPort); return true; }
                         catch (SocketException) { return false; }
                     });
