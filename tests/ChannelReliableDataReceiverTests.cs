@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -7,8 +8,6 @@ namespace brirelio.DataTransfer.Server.Tests
 {
     public class ChannelReliableDataReceiverTests
     {
-        private static readonly DateTime _time = new DateTime(2026, 12, 13, 10, 20, 30, 456);
-
         [Fact]
         public void Sends_receipt_and_retries_a_failed_record_until_it_succeeds()
         {
@@ -24,12 +23,12 @@ namespace brirelio.DataTransfer.Server.Tests
             receiver.Start();
             try
             {
-                using var sender = Udp.Sender();
-                sender.Send(port, Udp.Reliable(9, _time, "湿度 40"));
+                using UdpClient sender = Udp.Sender();
+                sender.Send(port, Udp.Reliable(9, Udp.Time, "湿度 40"));
 
-                Assert.Equal(Udp.Header(9, _time), sender.Receive());
+                Assert.Equal(Udp.Header(9, Udp.Time), sender.Receive());
                 Udp.WaitUntil(() => handled is not null);
-                Assert.Equal($"9 {_time:O} 湿度 40", handled);
+                Assert.Equal($"9 {Udp.Time:O} 湿度 40", handled);
                 Assert.Equal(2, calls);
             }
             finally
@@ -48,7 +47,7 @@ namespace brirelio.DataTransfer.Server.Tests
             succeeding.Start();
             using (var sender = Udp.Sender())
             {
-                sender.Send(port, Udp.Reliable(1, _time, "a"));
+                sender.Send(port, Udp.Reliable(1, Udp.Time, "a"));
                 sender.Receive();
             }
             Udp.WaitUntil(() => processed == 1);
@@ -60,7 +59,7 @@ namespace brirelio.DataTransfer.Server.Tests
             failing.Start();
             using (var sender = Udp.Sender())
             {
-                sender.Send(port, Udp.Reliable(2, _time, "b"));
+                sender.Send(port, Udp.Reliable(2, Udp.Time, "b"));
                 sender.Receive();
             }
             failing.Close();

@@ -10,8 +10,6 @@ namespace brirelio.DataTransfer.Server.Tests
 {
     public class DataReceiverTests
     {
-        private static readonly DateTime _time = new DateTime(2026, 12, 13, 10, 20, 30, 456);
-
         [Fact]
         public void Close_ends_the_receiver_and_frees_its_port()
         {
@@ -120,15 +118,15 @@ namespace brirelio.DataTransfer.Server.Tests
             try
             {
                 using UdpClient sender = Udp.Sender();
-                byte[] datagram = Udp.Reliable(42, _time, "温度 21.5");
+                byte[] datagram = Udp.Reliable(42, Udp.Time, "温度 21.5");
 
                 sender.Send(port, datagram);
-                Assert.Equal(Udp.Header(42, _time), sender.Receive());
+                Assert.Equal(Udp.Header(42, Udp.Time), sender.Receive());
                 sender.Send(port, datagram);
-                Assert.Equal(Udp.Header(42, _time), sender.Receive());
+                Assert.Equal(Udp.Header(42, Udp.Time), sender.Receive());
 
                 Udp.WaitUntil(() => processed.Count == 1);
-                Assert.Equal($"42 {_time:O} 温度 21.5", string.Join(" ", processed.Select(p => $"{p.Id} {p.Time:O} {p.Text}")));
+                Assert.Equal($"42 {Udp.Time:O} 温度 21.5", string.Join(" ", processed.Select(p => $"{p.Id} {p.Time:O} {p.Text}")));
                 System.Threading.Thread.Sleep(200);
                 Assert.Single(processed);
             }
@@ -150,9 +148,9 @@ namespace brirelio.DataTransfer.Server.Tests
             {
                 using UdpClient sender = Udp.Sender();
                 sender.Send(port, new byte[] { 1, 2, 3, 4, 5 });
-                sender.Send(port, Udp.Reliable(7, _time, "ok"));
+                sender.Send(port, Udp.Reliable(7, Udp.Time, "ok"));
 
-                Assert.Equal(Udp.Header(7, _time), sender.Receive());
+                Assert.Equal(Udp.Header(7, Udp.Time), sender.Receive());
                 Udp.WaitUntil(() => processed.Count == 1);
                 Assert.Equal(7, processed.Single());
             }

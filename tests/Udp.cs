@@ -14,6 +14,8 @@ namespace brirelio.DataTransfer.Server.Tests
     /// </summary>
     internal static class Udp
     {
+        public static readonly DateTime Time = new DateTime(2026, 12, 13, 10, 20, 30, 456);
+
         public static int FreePort()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
