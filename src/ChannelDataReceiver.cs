@@ -126,7 +126,16 @@ namespace brirelio.DataTransfer.Server
 
             // IPv4 only; an IPv6 endpoint passed to the constructor fails in Bind.
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            _socket.Bind(_ipe);
+            try
+            {
+                _socket.Bind(_ipe);
+            }
+            catch
+            {
+                // Close returns early while not running, so the unbound socket is closed here.
+                _socket.Close();
+                throw;
+            }
 
             // Set only after Bind succeeds, so a bind failure leaves the receiver stopped and
             // Start can be called again.
@@ -296,8 +305,17 @@ namespace brirelio.DataTransfer.Server
 
         private async Task handleMessage(T msg)
         {
-            // A null processor counts as failure, so the record goes to the failed channel.
-            bool success = DataProcessor is not null && DataProcessor(msg.Id, msg.Time, msg.RawString);
+            // A null processor, or one that throws, counts as failure, so the record goes to the
+            // failed channel and the loop goes on.
+            bool success = false;
+            try
+            {
+                success = DataProcessor is not null && DataProcessor(msg.Id, msg.Time, msg.RawString);
+            }
+            catch (Exception ex)
+            {
+                _logger?.WriteError(ex);
+            }
 
             if (success)
             {

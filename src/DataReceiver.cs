@@ -107,7 +107,16 @@ namespace brirelio.DataTransfer.Server
             if (_running) return;
 
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            _socket.Bind(_ipe);
+            try
+            {
+                _socket.Bind(_ipe);
+            }
+            catch
+            {
+                // Close returns early while not running, so the unbound socket is closed here.
+                _socket.Close();
+                throw;
+            }
 
             _running = true;
             log($"=========== 服务器开始监听 {LocalAddress}:{LocalPort} =============");
@@ -333,8 +342,16 @@ namespace brirelio.DataTransfer.Server
             // Without a handler the record is neither processed nor requeued.
             if (handler is null) return;
 
-
-            bool success = handler(msg.Id, msg.Time, msg.RawString);
+            // A handler that throws counts as a failure, so the worker loop goes on.
+            bool success = false;
+            try
+            {
+                success = handler(msg.Id, msg.Time, msg.RawString);
+            }
+            catch (Exception ex)
+            {
+                _logger?.WriteError(ex);
+            }
 
             if (success)
             {

@@ -16,7 +16,9 @@ namespace brirelio.DataTransfer.Server.Tests
             string handled = null;
             ChannelReliableDataReceiver receiver = new ChannelReliableDataReceiver("127.0.0.1", port, (id, time, text) =>
             {
-                if (Interlocked.Increment(ref calls) == 1) return false;
+                int call = Interlocked.Increment(ref calls);
+                if (call == 1) return false;
+                if (call == 2) throw new InvalidOperationException();
                 handled = $"{id} {time:O} {text}";
                 return true;
             });
@@ -29,7 +31,7 @@ namespace brirelio.DataTransfer.Server.Tests
                 Assert.Equal(Udp.Header(9, Udp.Time), sender.Receive());
                 Udp.WaitUntil(() => handled is not null);
                 Assert.Equal($"9 {Udp.Time:O} 湿度 40", handled);
-                Assert.Equal(2, calls);
+                Assert.Equal(3, calls);
             }
             finally
             {

@@ -90,16 +90,18 @@ namespace brirelio.DataTransfer.Server.Tests
         {
             int port = Udp.FreePort();
             ConcurrentQueue<string> reprocessed = new ConcurrentQueue<string>();
-            SimpleDataReceiver receiver = new SimpleDataReceiver("127.0.0.1", port, (id, time, text) => false,
+            SimpleDataReceiver receiver = new SimpleDataReceiver("127.0.0.1", port,
+                (id, time, text) => text == "throw" ? throw new InvalidOperationException() : false,
                 (id, time, text) => { reprocessed.Enqueue(text); return true; });
             receiver.Start();
             try
             {
                 using UdpClient sender = Udp.Sender();
+                sender.Send(port, Encoding.UTF8.GetBytes("throw"));
                 sender.Send(port, Encoding.UTF8.GetBytes("retry me"));
 
-                Udp.WaitUntil(() => reprocessed.Count == 1);
-                Assert.Equal("retry me", reprocessed.Single());
+                Udp.WaitUntil(() => reprocessed.Count == 2);
+                Assert.Equal("throw|retry me", string.Join("|", reprocessed));
             }
             finally
             {
