@@ -52,7 +52,7 @@ namespace brirelio.DataTransfer.Server
         /// <summary>
         /// 64 KiB covers the largest UDP payload, so one ReceiveFrom always takes a whole datagram.
         /// </summary>
-        private readonly int _rCV_BUFFER_LENGTH = 1024 * 64;
+        private readonly int _rcv_buffer_length = 1024 * 64;
 
         public ChannelDataReceiver(IPEndPoint localEndPoint,
             Func<byte[], T> decodeFunc,
@@ -270,7 +270,7 @@ namespace brirelio.DataTransfer.Server
             {
                 _ = _socket ?? throw new Exception("Sokect is null");
 
-                receivedBytes = new byte[_rCV_BUFFER_LENGTH];
+                receivedBytes = new byte[_rcv_buffer_length];
                 // The byte count is ignored: the decoder gets the full 64 KiB buffer, zero-padded
                 // past the datagram.
                 _socket.ReceiveFrom(receivedBytes, ref senderRemote);
