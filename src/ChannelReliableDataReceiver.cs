@@ -83,8 +83,8 @@ namespace brirelio.DataTransfer.Server
         {
             /// 最后发送回执
             byte[]? invoice = BitConverter.GetBytes(msg.Id);
-            string idStr = msg.Time.ToString(ReliableMessage.TIME_TEMPLATE);
-            byte[]? timeBytes = Encoding.UTF8.GetBytes(idStr);
+            string timeStr = msg.Time.ToString(ReliableMessage.TIME_TEMPLATE);
+            byte[]? timeBytes = Encoding.UTF8.GetBytes(timeStr);
 
             if (_socket is not null)
             {

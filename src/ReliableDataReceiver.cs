@@ -106,8 +106,8 @@ namespace brirelio.DataTransfer.Server
             byte[]? invoice = BitConverter.GetBytes(msg.Id);
             // Receipt is the 8-byte Id in machine byte order, then the time in TIME_TEMPLATE as
             // UTF-8.
-            string idStr = msg.Time.ToString(ReliableMessage.TIME_TEMPLATE);
-            byte[]? timeBytes = Encoding.UTF8.GetBytes(idStr);
+            string timeStr = msg.Time.ToString(ReliableMessage.TIME_TEMPLATE);
+            byte[]? timeBytes = Encoding.UTF8.GetBytes(timeStr);
 
             if (_socket is not null)
             {
